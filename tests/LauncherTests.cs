@@ -34,9 +34,10 @@ namespace Trp5Hotfix.Tests
         }
 
         // A path that shows a message box blocks, so every run is killed past its timeout.
-        private static int Run(string exe, string arguments, string workingDirectory)
+        private static int Run(string exe, string arguments, string workingDirectory, params string[] environment)
         {
             var info = new ProcessStartInfo(exe, arguments) { UseShellExecute = false, WorkingDirectory = workingDirectory };
+            for (int i = 0; i < environment.Length; i += 2) info.EnvironmentVariables[environment[i]] = environment[i + 1];
             using (Process process = Process.Start(info))
             {
                 if (!process.WaitForExit(60000))
@@ -76,6 +77,22 @@ namespace Trp5Hotfix.Tests
             Assert.Equal(0, Run(launcher, argument, root));
             AssertGameStarted(folder);
             Assert.Equal(File.ReadAllBytes(Path.Combine(Game, "AppData.exe")), File.ReadAllBytes(Path.Combine(folder, "AppData.exe")));
+        }
+
+        // The registry stand-in in stubs/ answers from REGISTRY_FILE; the code asks for the Uninstall
+        // key as SOFTWARE\... and as Software\..., so the file spells it once only.
+        [Theory]
+        [InlineData("Uninstall\\Tropico5\\UninstallString", "\"{0}/unins000.exe\"")]
+        [InlineData("App Paths\\Tropico5.exe\\", "{0}/Tropico5.exe")]
+        [InlineData("Uninstall\\Tropico5\\DisplayIcon", "{0}/Tropico5.exe")]
+        public void FindsTheGameInTheRegistry(string value, string data)
+        {
+            string folder = CopyGame("Tropico 5");
+            string registry = Path.Combine(root, "registry.txt");
+            File.WriteAllText(registry, "HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\" + value + "=" + string.Format(data, folder) + "\n");
+
+            Assert.Equal(0, Run(Launcher, "", root, "LD_LIBRARY_PATH", Path.Combine(Game, "../lib"), "REGISTRY_FILE", registry));
+            AssertGameStarted(folder);
         }
 
         [Theory]
