@@ -21,6 +21,12 @@
 /* Handle n names the open key open_keys[n - 1], as "HIVE\key path". */
 static char *open_keys[MAX_KEYS];
 
+/* The slot of an open handle, or NULL for a handle that is not open. */
+static char **open_key(int32_t hKey)
+{
+    return hKey >= 1 && hKey <= MAX_KEYS && open_keys[hKey - 1] ? &open_keys[hKey - 1] : NULL;
+}
+
 /* A copy of the data of the first line under key whose value name is name, or of any value right
  * under key when name is NULL; NULL when there is none. */
 static char *lookup(const char *key, const char *name)
@@ -71,11 +77,11 @@ uint32_t RegOpenKeyEx(uintptr_t hKey, const char *lpSubKey, uint32_t ulOptions, 
 
 int32_t RegQueryValueEx(int32_t hKey, const char *lpValueName, int32_t lpReserved, uint32_t *lpType, char *lpData, uint32_t *lpcbData)
 {
-    char *data;
+    char **key = open_key(hKey), *data;
     uint32_t length;
-    if (hKey < 1 || hKey > MAX_KEYS || !open_keys[hKey - 1])
+    if (!key)
         return ERROR_INVALID_HANDLE;
-    if (!(data = lookup(open_keys[hKey - 1], lpValueName)))
+    if (!(data = lookup(*key, lpValueName)))
         return ERROR_FILE_NOT_FOUND;
     length = strlen(data) + 1;
     if (length > *lpcbData) {
@@ -92,9 +98,10 @@ int32_t RegQueryValueEx(int32_t hKey, const char *lpValueName, int32_t lpReserve
 
 uint32_t RegCloseKey(int32_t hKey)
 {
-    if (hKey < 1 || hKey > MAX_KEYS || !open_keys[hKey - 1])
+    char **key = open_key(hKey);
+    if (!key)
         return ERROR_INVALID_HANDLE;
-    free(open_keys[hKey - 1]);
-    open_keys[hKey - 1] = NULL;
+    free(*key);
+    *key = NULL;
     return 0;
 }
