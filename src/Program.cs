@@ -16,13 +16,13 @@ namespace Trp5Hotfix
         private const string APPDATA_FILENAME = "AppData.exe";
      
         [DllImport("Advapi32.dll", EntryPoint="RegOpenKeyEx")]        
-        private static extern uint RegOpenKeyEx(UIntPtr hKey,String lpSubKey,uint ulOptions,int samDesired,out int phkResult);
+        private static extern uint RegOpenKeyEx(UIntPtr hKey,String lpSubKey,uint ulOptions,int samDesired,out IntPtr phkResult);
 
         [DllImport("Advapi32.dll", EntryPoint = "RegCloseKey")]
-        private static extern uint RegCloseKey(int hKey);      
+        private static extern uint RegCloseKey(IntPtr hKey);      
 
         [DllImport("advapi32.dll", EntryPoint = "RegQueryValueEx")]
-        public static extern int RegQueryValueEx( int hKey, string lpValueName,int lpReserved,ref uint lpType, System.Text.StringBuilder lpData, ref uint lpcbData);
+        public static extern int RegQueryValueEx( IntPtr hKey, string lpValueName,int lpReserved,ref uint lpType, System.Text.StringBuilder lpData, ref uint lpcbData);
 
         /// <summary>
         /// Returns the folder only when both Tropico5.exe and AppData.exe exist in it. Invalid or
@@ -315,7 +315,7 @@ namespace Trp5Hotfix
         {
             try
             {
-                int sKey = 0;
+                IntPtr sKey = IntPtr.Zero;
                 try
                 {
                     // The access mask combines the read right with the flag that selects the
@@ -327,7 +327,7 @@ namespace Trp5Hotfix
  
                     // A zero handle is treated as failure, which also keeps the finally block from
                     // closing it.
-                    if (sKey == 0)
+                    if (sKey == IntPtr.Zero)
                     {
                         return null;
                     }
@@ -342,7 +342,7 @@ namespace Trp5Hotfix
                 }
                 finally
                 {
-                    if (sKey != 0) RegCloseKey(sKey);
+                    if (sKey != IntPtr.Zero) RegCloseKey(sKey);
                 }
             }
             catch { }

@@ -22,7 +22,7 @@
 static char *open_keys[MAX_KEYS];
 
 /* The slot of an open handle, or NULL for a handle that is not open. */
-static char **open_key(int32_t hKey)
+static char **open_key(intptr_t hKey)
 {
     return hKey >= 1 && hKey <= MAX_KEYS && open_keys[hKey - 1] ? &open_keys[hKey - 1] : NULL;
 }
@@ -51,7 +51,7 @@ static char *lookup(const char *key, const char *name)
     return found;
 }
 
-uint32_t RegOpenKeyEx(uintptr_t hKey, const char *lpSubKey, uint32_t ulOptions, int32_t samDesired, int32_t *phkResult)
+uint32_t RegOpenKeyEx(uintptr_t hKey, const char *lpSubKey, uint32_t ulOptions, int32_t samDesired, intptr_t *phkResult)
 {
     const char *hive = hKey == 0x80000001u ? "HKEY_CURRENT_USER" : hKey == 0x80000002u ? "HKEY_LOCAL_MACHINE" : NULL;
     char *key, *data;
@@ -75,7 +75,7 @@ uint32_t RegOpenKeyEx(uintptr_t hKey, const char *lpSubKey, uint32_t ulOptions, 
     return 0;
 }
 
-int32_t RegQueryValueEx(int32_t hKey, const char *lpValueName, int32_t lpReserved, uint32_t *lpType, char *lpData, uint32_t *lpcbData)
+int32_t RegQueryValueEx(intptr_t hKey, const char *lpValueName, int32_t lpReserved, uint32_t *lpType, char *lpData, uint32_t *lpcbData)
 {
     char **key = open_key(hKey), *data;
     uint32_t length;
@@ -96,7 +96,7 @@ int32_t RegQueryValueEx(int32_t hKey, const char *lpValueName, int32_t lpReserve
     return 0;
 }
 
-uint32_t RegCloseKey(int32_t hKey)
+uint32_t RegCloseKey(intptr_t hKey)
 {
     char **key = open_key(hKey);
     if (!key)
