@@ -56,19 +56,19 @@ namespace Trp5Hotfix
 
         internal static string Md5File(string filename)
         {
-            byte[] b;
+            byte[] hash;
             // The 1 MiB buffer (0x100000) cuts read calls on a large file.
             using (FileStream stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read, 0x100000))
             {
                 MD5CryptoServiceProvider provider = new MD5CryptoServiceProvider();
-                b = provider.ComputeHash(stream);
+                hash = provider.ComputeHash(stream);
                 provider.Clear();
             }
             // MD5 gives 16 bytes, which become 32 lowercase hex characters.
             StringBuilder builder = new StringBuilder(0x20);
-            foreach (byte num in b)
+            foreach (byte hashByte in hash)
             {
-                builder.Append(num.ToString("x2"));
+                builder.Append(hashByte.ToString("x2"));
             }
 
             return builder.ToString();
