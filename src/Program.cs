@@ -111,7 +111,7 @@ namespace Trp5Hotfix
                             return 1;
                         }
                         
-                        string text3 = null;
+                        string attributesError = null;
                         try
                         {
                             // Clearing attributes such as read-only lets the overwrite succeed. A
@@ -121,7 +121,7 @@ namespace Trp5Hotfix
                         }
                         catch (Exception ex)
                         {
-                            text3 = ex.Message;
+                            attributesError = ex.Message;
                         }
                         try
                         {
@@ -129,7 +129,7 @@ namespace Trp5Hotfix
                         }
                         catch (Exception ex)
                         {
-                            MessageBox.Show("Could not apply hotfix data (1)\n" + ((text3 != null) ? (text3 + "\n") : "") + ex.Message, "Tropico 5 Hotfix", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                            MessageBox.Show("Could not apply hotfix data (1)\n" + ((attributesError != null) ? (attributesError + "\n") : "") + ex.Message, "Tropico 5 Hotfix", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                             return 1;
                         }
                         return 0;
