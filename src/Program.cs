@@ -218,10 +218,10 @@ namespace Trp5Hotfix
                 return 1;
             }
 
-            string hotfix = null;
+            string appDataHash = null;
             try
             {
-                hotfix = Md5File(Path.Combine(RightPath, APPDATA_FILENAME));
+                appDataHash = Md5File(Path.Combine(RightPath, APPDATA_FILENAME));
             }
             catch (Exception ex)
             {
@@ -231,7 +231,7 @@ namespace Trp5Hotfix
 
             // Only this exact hash starts the elevated replacement. Any other AppData.exe is left
             // alone and the game is started directly.
-            if (String.Equals(hotfix, "773bfc192bd19da76e0c83af56b9fcec", StringComparison.InvariantCultureIgnoreCase))
+            if (String.Equals(appDataHash, "773bfc192bd19da76e0c83af56b9fcec", StringComparison.InvariantCultureIgnoreCase))
             {
                 ProcessStartInfo info = new ProcessStartInfo();
                 // The "runas" verb is honoured only through the shell, so UseShellExecute must
