@@ -285,15 +285,15 @@ namespace Trp5Hotfix
         /// The 64-bit registry view is tried before the 32-bit one. An empty string counts as not
         /// found in both.
         /// </summary>
-        private static string GetRegKey(UIntPtr uIntPtr, string key, string property)
+        private static string GetRegKey(UIntPtr hive, string key, string property)
         {
-            string result = GetRegistryKey64(uIntPtr, key, property);
+            string result = GetRegistryKey64(hive, key, property);
             if (!string.IsNullOrEmpty(result))
             {
                 return result;
             }
 
-            result = GetRegistryKey32(uIntPtr, key, property);
+            result = GetRegistryKey32(hive, key, property);
             if (!string.IsNullOrEmpty(result))
             {
                 return result;
