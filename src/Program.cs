@@ -332,12 +332,12 @@ namespace Trp5Hotfix
                         return null;
                     }
 
-                    // n1 receives the value type and is not used. n2 is the buffer size in bytes.
+                    // valueType is received and not used. dataSize is the buffer size in bytes.
                     // With the default ANSI marshalling that is 1024 characters, and the builder's
                     // extra slot holds the terminator.
-                    uint n1 = 0, n2 = 1024;
+                    uint valueType = 0, dataSize = 1024;
                     StringBuilder sb = new StringBuilder(1025);
-                    RegQueryValueEx(sKey, inPropertyName, 0, ref n1, sb, ref n2);
+                    RegQueryValueEx(sKey, inPropertyName, 0, ref valueType, sb, ref dataSize);
                     return sb.ToString();
                 }
                 finally
